@@ -182,7 +182,7 @@ namespace HelperApp
         {
 
             Environment.SpecialFolder specialFolder = Environment.SpecialFolder.CommonApplicationData;
-            string subfolder = Path.Combine("Talranix\\PowerRegister");
+            string subfolder = Path.Combine("Talranix", "PowerRegister");
             subfolder = Path.Combine(subfolder, MFGR);
             string folder = Path.Combine(Environment.GetFolderPath(specialFolder), subfolder);
             if (!Directory.Exists(folder))
