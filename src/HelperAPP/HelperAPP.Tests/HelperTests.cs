@@ -105,7 +105,7 @@ namespace HelperApp.Tests
             using Process process = Start("BRND=Acme", "/DEBUG");
             try
             {
-                using Process box = Process.Start("timeout", "20 xdotool search --sync --name \"Serial Number HelperApp\" windowfocus --sync key Return");
+                using Process box = Process.Start("timeout", "20 xdotool search --sync --onlyvisible --name \"Serial Number HelperApp\" windowfocus --sync key Return");
                 box.WaitForExit();
                 Assert.Equal(0, box.ExitCode);
                 Assert.True(process.WaitForExit(30000));
