@@ -29,9 +29,7 @@ namespace HelperApp
 
         public static string GetVersion()
         {
-            Version version = Assembly.GetExecutingAssembly().GetName().Version;
-            string versionString = version.ToString();
-            return versionString;
+            return Assembly.GetExecutingAssembly().GetName().Version.ToString();
         }
 
 
@@ -181,10 +179,9 @@ namespace HelperApp
         public static string GetSettingsFileFullPath(string fileName)
         {
 
-            Environment.SpecialFolder specialFolder = Environment.SpecialFolder.CommonApplicationData;
             string subfolder = Path.Combine("Talranix", "PowerRegister");
             subfolder = Path.Combine(subfolder, MFGR);
-            string folder = Path.Combine(Environment.GetFolderPath(specialFolder), subfolder);
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), subfolder);
             if (!Directory.Exists(folder))
             {
                 try
@@ -222,9 +219,7 @@ namespace HelperApp
             {
                 using (StreamWriter sw = myFile.CreateText())
                 {
-                    JavaScriptSerializer serializer = new JavaScriptSerializer();
-                    string output = serializer.Serialize(content);
-                    sw.Write(output);
+                    sw.Write(new JavaScriptSerializer().Serialize(content));
                 }
             }
             catch (Exception ex)
@@ -243,9 +238,8 @@ namespace HelperApp
 
         private static string GetMd5Hash(string input)
         {
-            MD5 md5Hash = MD5.Create();
             // Convert the input string to a byte array and compute the hash.
-            byte[] data = md5Hash.ComputeHash(Encoding.UTF8.GetBytes(input));
+            byte[] data = MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(input));
 
             // Create a new Stringbuilder to collect the bytes
             // and create a string.
